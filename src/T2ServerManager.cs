@@ -83,10 +83,10 @@ namespace T2_SVR
                 connectionString = connectionString.Substring(pos, len);
             }
 
-            // The whole string is upper-cased before the replace, so the server name only matches
-            // when it is written in upper case. The resulting connection string stays upper case
+            // The whole string and the server name are upper-cased before the replace, so the name
+            // matches whatever its case. The resulting connection string stays upper case
             // throughout.
-            var newConnectionString = connectionString.ToUpper().Replace(_lmT2ServerName, _lmT2ServerIPV4Addr);
+            var newConnectionString = connectionString.ToUpper().Replace(_lmT2ServerName.ToUpper(), _lmT2ServerIPV4Addr);
 
             var pos1 = newConnectionString.ToUpper().IndexOf(";", newConnectionString.ToUpper().IndexOf("USER ID="));
 
