@@ -384,9 +384,8 @@ namespace T2_SVR
         /// </summary>
         public string SetPassword
         {
-            // A new password applies only when BuildConnectionString runs next, which happens only
-            // after a successful ping.
-            set { _lmPassword = ";Password=" + value; }
+            // The connection string is rebuilt at once, with the address it already has.
+            set { _lmPassword = ";Password=" + value; BuildConnectionString(); }
         }
         /// <summary>
         /// This retrieves the registered IPV4 Address of the Server and instance of

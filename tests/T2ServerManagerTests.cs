@@ -119,7 +119,6 @@ namespace T2_SVR.Tests
             var manager = Start("T2TestPassword");
 
             manager.SetPassword = "s3cret";
-            manager.PingSyncMain("LOCALHOST");
 
             Assert.Equal(@"DATA SOURCE=127.0.0.1\SQLEXPRESS;INITIAL CATALOG=T2;USER ID=T2USER;Password=s3cret;CONNECT TIMEOUT=5", manager.dBConnectionString);
         }
