@@ -132,7 +132,7 @@ namespace T2_SVR
         }
         private string LoadIPRegData(string ParentKey, string RegKey)
         {
-            string ipRegData = "127.0.0.1";
+            string ipRegData = "";
 
             RegistryKey ipRegKey = Registry.CurrentUser.OpenSubKey(ParentKey, true);
             if (ipRegKey.GetValueNames().Contains(RegKey))
@@ -398,7 +398,6 @@ namespace T2_SVR
                 string readServer = "127.0.0.1";
 
                 var resultStr = LoadIPRegData(@"Software\T2Designs\T2DSNetConfig\" + _dbConnectionName, this.ctIPRegName);
-                // This check is always true, because LoadIPRegData never returns an empty string.
                 if (resultStr.Length > 0)
                 {
                     readServer = resultStr;

@@ -52,6 +52,12 @@ namespace T2_SVR.Tests
             Assert.Equal("LOCALHOST", manager.ServerName);
             Assert.Equal("127.0.0.1", manager.RegIPV4Address);
             Assert.Equal(DateTime.Today.AddDays(1), manager.RegIPV4AddressRefresh);
+
+            var unregistered = Start("T2TestUnregistered");
+
+            Assert.NotNull(unregistered.PingException);
+            Assert.Equal("127.0.0.1", unregistered.RegIPV4Address);
+            Assert.Equal(DateTime.Today.AddDays(-1), unregistered.RegIPV4AddressRefresh);
         }
 
         [Fact]
