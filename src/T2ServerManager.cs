@@ -31,8 +31,9 @@ namespace T2_SVR
 
         /// <summary>
         /// The order matters. InitReg must create the registry path before RegIPV4Address reads
-        /// from it, because LoadIPRegData opens that key. BuildConnectionString runs before Search
-        /// so a connection string exists even when no ping succeeds.
+        /// from it, because LoadIPRegData opens that key. Search builds the connection string once
+        /// it has parsed the server name and before it pings, so a connection string exists even
+        /// when no ping succeeds.
         /// </summary>
         public T2ServerManager(string ConnectionStringName)
         {
@@ -55,7 +56,6 @@ namespace T2_SVR
             // The password field starts with a ';' so it can be inserted directly after the USER
             // ID value.
             _lmPassword = ";PASSWORD=<password>";
-            BuildConnectionString();
             Search();
         }
         #region private methods
@@ -190,52 +190,41 @@ namespace T2_SVR
             return;
         }
         /// <summary>
-        /// Searches for the server's IP Address when the address registered for the
-        /// connection string has expired. The server name is parsed from the Data Source
-        /// of the connection string and a ping process determines its address. If the
-        /// registered refresh date cannot be read, the search is conducted as well.
+        /// Parses the server name from the Data Source of the connection string and builds the
+        /// connection string with it. When the address registered for the connection string has
+        /// expired, a ping process then determines the server's address. If the registered
+        /// refresh date cannot be read, the search is conducted as well.
         /// </summary>
         private void Search()
         {
+            // parse the server name from the Data Source value
+            var defCS = ConfigurationManager.ConnectionStrings[_dbConnectionName].ConnectionString;
+            // The 12 is the length of "DATA SOURCE=", so pos1 points at the first
+            // character of the value.
+            var pos1 = defCS.ToUpper().IndexOf("DATA SOURCE=") + 12;
+            if (pos1 > 0)
+            {
+                var pos2 = defCS.IndexOf(@"\", pos1);
+                // The name is taken only when a backslash (a named instance) follows it.
+                // For example, "Data Source=SRV\INST;..." yields "SRV". Otherwise the
+                // server name set in the constructor is kept.
+                if (pos2 > pos1)
+                {
+                    var len = pos2 - pos1;
+                    _lmT2ServerName = defCS.Substring(pos1, len);
+                }
+            }
+            BuildConnectionString();
             try
             {
                 if (DateTime.Now > this.RegIPV4AddressRefresh)
                 {
-                    // parse the server name from the Data Source value
-                    var defCS = ConfigurationManager.ConnectionStrings[_dbConnectionName].ConnectionString;
-                    // The 12 is the length of "DATA SOURCE=", so pos1 points at the first
-                    // character of the value.
-                    var pos1 = defCS.ToUpper().IndexOf("DATA SOURCE=") + 12;
-                    if (pos1 > 0)
-                    {
-                        var pos2 = defCS.IndexOf(@"\", pos1);
-                        // The name is taken only when a backslash (a named instance) follows it.
-                        // For example, "Data Source=SRV\INST;..." yields "SRV". Otherwise the
-                        // server name set in the constructor is kept.
-                        if (pos2 > pos1)
-                        {
-                            var len = pos2 - pos1;
-                            _lmT2ServerName = defCS.Substring(pos1, len);
-                        }
-                    }
                     PingSyncMain(_lmT2ServerName);
                 }
             }
             catch (System.FormatException frmtEX)
             {
-                // This repeats the search above, so an unreadable refresh date still leads to a
-                // ping.
-                var defCS = ConfigurationManager.ConnectionStrings[_dbConnectionName].ConnectionString;
-                var pos1 = defCS.ToUpper().IndexOf("DATA SOURCE=") + 12;
-                if (pos1 > 0)
-                {
-                    var pos2 = defCS.IndexOf(@"\", pos1);
-                    if (pos2 > pos1)
-                    {
-                        var len = pos2 - pos1;
-                        _lmT2ServerName = defCS.Substring(pos1, len);
-                    }
-                }
+                // An unreadable refresh date still leads to a ping.
                 PingSyncMain(_lmT2ServerName);
             }
             return;

@@ -58,22 +58,17 @@ namespace T2_SVR.Tests
             Assert.NotNull(unregistered.PingException);
             Assert.Equal("127.0.0.1", unregistered.RegIPV4Address);
             Assert.Equal(DateTime.Today.AddDays(-1), unregistered.RegIPV4AddressRefresh);
-        }
 
-        [Fact]
-        public void Registration_FreshAddressUsedWithoutPing()
-        {
-            Registry.CurrentUser.DeleteSubKeyTree(RegPath + "T2TestFresh", false);
             using (var key = Registry.CurrentUser.CreateSubKey(RegPath + "T2TestFresh"))
             {
                 key.SetValue("T2DSIPAddress", "127.0.0.5");
                 key.SetValue("T2DSIPRefresh", DateTime.Today.AddDays(1).ToShortDateString());
             }
+            var fresh = new T2ServerManager("T2TestFresh");
 
-            var manager = new T2ServerManager("T2TestFresh");
-
-            Assert.Equal("127.0.0.5", manager.IPV4Address);
-            Assert.Equal("127.0.0.5", manager.RegIPV4Address);
+            Assert.Equal("LOCALHOST", fresh.ServerName);
+            Assert.Equal("127.0.0.5", fresh.RegIPV4Address);
+            Assert.StartsWith(@"DATA SOURCE=127.0.0.5\SQLEXPRESS;", fresh.dBConnectionString);
         }
 
         [Fact]
