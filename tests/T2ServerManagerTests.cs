@@ -59,6 +59,7 @@ namespace T2_SVR.Tests
             Assert.Equal("127.0.0.1", unregistered.RegIPV4Address);
             Assert.Equal(DateTime.Today.AddDays(-1), unregistered.RegIPV4AddressRefresh);
 
+            Registry.CurrentUser.DeleteSubKeyTree(RegPath + "T2TestFresh", false);
             using (var key = Registry.CurrentUser.CreateSubKey(RegPath + "T2TestFresh"))
             {
                 key.SetValue("T2DSIPAddress", "127.0.0.5");
