@@ -72,10 +72,12 @@ namespace T2_SVR
             if (providerName.Contains("EntityClient"))
             {
                 // For EntityClient strings, only the text from "DATA SOURCE=" up to ";APP=" is
-                // kept. A length of 0 is used when ";APP=" does not follow the data source.
+                // kept. When ";APP=" does not follow the data source, the text runs up to the quote
+                // that closes the provider connection string, or to the end.
                 var pos = connectionString.ToUpper().IndexOf("DATA SOURCE=");
                 var os = connectionString.ToUpper().IndexOf(";APP=");
-                var len = 0;
+                var end = connectionString.IndexOf('"', pos);
+                var len = (end < 0 ? connectionString.Length : end) - pos;
                 if (os > pos)
                 {
                     len = os - pos;
@@ -88,10 +90,11 @@ namespace T2_SVR
             // throughout.
             var newConnectionString = connectionString.ToUpper().Replace(_lmT2ServerName.ToUpper(), _lmT2ServerIPV4Addr);
 
-            var pos1 = newConnectionString.ToUpper().IndexOf(";", newConnectionString.ToUpper().IndexOf("USER ID="));
+            var userIdPos = newConnectionString.ToUpper().IndexOf("USER ID=");
+            var pos1 = userIdPos < 0 ? -1 : newConnectionString.ToUpper().IndexOf(";", userIdPos);
 
             bool defaultIndex=false;
-            // With no ';' after the user id, the password is appended at the end instead.
+            // With no user id, or no ';' after it, the password is appended at the end instead.
             if (pos1 < 1)
             {
                 defaultIndex = true;
@@ -202,7 +205,7 @@ namespace T2_SVR
             // The 12 is the length of "DATA SOURCE=", so pos1 points at the first
             // character of the value.
             var pos1 = defCS.ToUpper().IndexOf("DATA SOURCE=") + 12;
-            if (pos1 > 0)
+            if (pos1 >= 12)
             {
                 var pos2 = defCS.IndexOf(@"\", pos1);
                 // The name is taken only when a backslash (a named instance) follows it.

@@ -29,19 +29,27 @@ namespace T2_SVR.Tests
         }
 
         [Fact]
-        public void ConnectionString_PasswordAppendedWhenNothingFollowsUserId()
+        public void ConnectionString_PasswordAppendedWhenNothingFollowsUserIdOrNoUserId()
         {
             var manager = Start("T2TestUserIdLast");
 
             Assert.Equal(@"DATA SOURCE=127.0.0.1\SQLEXPRESS;INITIAL CATALOG=T2;USER ID=T2USER;PASSWORD=<password>", manager.dBConnectionString);
+
+            var integrated = Start("T2TestIntegrated");
+
+            Assert.Equal(@"DATA SOURCE=127.0.0.1\SQLEXPRESS;INITIAL CATALOG=T2;INTEGRATED SECURITY=TRUE;PASSWORD=<password>", integrated.dBConnectionString);
         }
 
         [Fact]
-        public void ConnectionString_EntityClientCutToProviderPart()
+        public void ConnectionString_EntityClientCutToProviderPartWithOrWithoutApp()
         {
             var manager = Start("T2TestEntity");
 
             Assert.Equal(@"DATA SOURCE=127.0.0.1\SQLEXPRESS;INITIAL CATALOG=T2;USER ID=T2USER;PASSWORD=<password>;MULTIPLEACTIVERESULTSETS=TRUE", manager.dBConnectionString);
+
+            var withoutApp = Start("T2TestEntityNoApp");
+
+            Assert.Equal(manager.dBConnectionString, withoutApp.dBConnectionString);
         }
 
         [Fact]
