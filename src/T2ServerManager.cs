@@ -75,12 +75,12 @@ namespace T2_SVR
                 // kept. When ";APP=" does not follow the data source, the text runs up to the quote
                 // that closes the provider connection string, or to the end.
                 var pos = connectionString.ToUpper().IndexOf("DATA SOURCE=");
-                var os = connectionString.ToUpper().IndexOf(";APP=");
+                var appPos = connectionString.ToUpper().IndexOf(";APP=");
                 var end = connectionString.IndexOf('"', pos);
                 var len = (end < 0 ? connectionString.Length : end) - pos;
-                if (os > pos)
+                if (appPos > pos)
                 {
-                    len = os - pos;
+                    len = appPos - pos;
                 }
                 connectionString = connectionString.Substring(pos, len);
             }
