@@ -116,7 +116,7 @@ namespace T2_SVR
         {
             InitRegistry("Software", "T2Designs");
             InitRegistry(@"Software\T2Designs", "T2DSNetConfig");
-            InitRegistry(@"Software\" + @"T2Designs" + @"\T2DSNetConfig", _dbConnectionName);
+            InitRegistry(@"Software\T2Designs\T2DSNetConfig", _dbConnectionName);
         }
         private void InitRegistry(string ParentKey, string ChildKey)
         {
@@ -171,7 +171,7 @@ namespace T2_SVR
         {
             // This assumes the key already exists, as created by InitReg.
             RegistryKey ipRegKey = Registry.CurrentUser.OpenSubKey(ParentKey, true);
-            bool keyfound = (ipRegKey.GetValueNames().Contains(RegKey)) ? true : false;
+            bool keyfound = ipRegKey.GetValueNames().Contains(RegKey);
             try
             {
                 if (keyfound)
@@ -225,7 +225,7 @@ namespace T2_SVR
                     PingSyncMain(_lmT2ServerName);
                 }
             }
-            catch (System.FormatException frmtEX)
+            catch (FormatException)
             {
                 // An unreadable refresh date still leads to a ping.
                 PingSyncMain(_lmT2ServerName);
@@ -278,7 +278,6 @@ namespace T2_SVR
                 throw new ArgumentException("Ping needs a host or IP Address.");
             }
 
-            string who = ServerName;
             // This event is passed as the user token, and the callback signals it on every path.
             AutoResetEvent waiter = new AutoResetEvent(false);
 
@@ -304,7 +303,7 @@ namespace T2_SVR
             // Send the ping asynchronously. 
             // Use the waiter as the user token. 
             // When the callback completes, it can wake up this thread.
-            pingSender.SendAsync(who, timeout, buffer, options, waiter);
+            pingSender.SendAsync(ServerName, timeout, buffer, options, waiter);
         }
 
         private void PingCompletedCallback(object sender, PingCompletedEventArgs e)

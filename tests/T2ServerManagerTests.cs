@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using Microsoft.Win32;
-using T2_SVR;
 using Xunit;
 
 namespace T2_SVR.Tests
