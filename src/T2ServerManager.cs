@@ -369,7 +369,7 @@ namespace T2_SVR
 
 
         /// <summary>
-        /// Shared Password to the dataabase. This may be modified 
+        /// Shared Password to the database. This may be modified 
         /// using the set password method before calling Build
         /// ConnectionString()
         /// </summary>
